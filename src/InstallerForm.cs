@@ -275,7 +275,7 @@ public class InstallerForm : Form
         {
             // The random query value makes each request URL different, so caches between here and
             // the host cannot serve an older manifest.
-            json = await http.GetStringAsync($"{ManifestUrl}?v={Random.Shared.Next()}");
+            json = await http.GetStringAsync($"{Environment.GetEnvironmentVariable("MANIFEST_URL") ?? ManifestUrl}?v={Random.Shared.Next()}");
         }
         catch (Exception ex)
         {
