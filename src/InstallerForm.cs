@@ -246,7 +246,6 @@ public class InstallerForm : Form
         using var dlg = new FolderBrowserDialog
         {
             Description            = "Seleccioná la carpeta 'cstrike' de Counter-Strike 1.6",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton    = false
         };
         if (dlg.ShowDialog() != DialogResult.OK) return;
