@@ -286,44 +286,57 @@ public class InstallerForm : Form
         }
 
         // 2. Parsear manifest
-        using var doc   = JsonDocument.Parse(json);
-        // The manifest must have a root "files" array whose items carry string "path" and "url"
-        // properties.
-        var       files = doc.RootElement.GetProperty("files").EnumerateArray();
-
         var toDownload = new List<(string local, string url, string name)>();
         int already = 0;
 
-        // csPath is set here because Install is only enabled after a folder has been chosen.
-        string baseDir = Path.GetFullPath(csPath!);
-        // The trailing separator makes the prefix check match whole folder names. Without it,
-        // "C:\cs" would also accept "C:\cs2\file".
-        if (!baseDir.EndsWith(Path.DirectorySeparatorChar))
-            baseDir += Path.DirectorySeparatorChar;
-
-        foreach (var f in files)
+        try
         {
-            string remote = f.GetProperty("path").GetString()!;
-            string url    = f.GetProperty("url").GetString()!;
+            using var doc   = JsonDocument.Parse(json);
+            // The manifest must have a root "files" array whose items carry string "path" and "url"
+            // properties.
+            var       files = doc.RootElement.GetProperty("files").EnumerateArray();
 
-            // The user picks the cstrike folder itself, so a leading "cstrike/" (8 characters) is
-            // dropped. For example, "cstrike/maps/a.bsp" becomes "maps/a.bsp".
-            string rel = remote.StartsWith("cstrike/") ? remote[8..] : remote;
-            string local = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', Path.DirectorySeparatorChar)));
-            // An entry is kept only if its resolved path stays under the chosen folder. Entries
-            // that climb out with ".." or are rooted are reported and skipped, because
-            // Path.Combine returns a rooted second argument unchanged.
-            if (!local.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+            // csPath is set here because Install is only enabled after a folder has been chosen.
+            string baseDir = Path.GetFullPath(csPath!);
+            // The trailing separator makes the prefix check match whole folder names. Without it,
+            // "C:\cs" would also accept "C:\cs2\file".
+            if (!baseDir.EndsWith(Path.DirectorySeparatorChar))
+                baseDir += Path.DirectorySeparatorChar;
+
+            foreach (var f in files)
             {
-                Term("  [X] Ruta fuera de la carpeta de CS: " + remote, PinkNeon);
-                continue;
-            }
-            string name  = Path.GetFileName(local);
+                string remote = f.GetProperty("path").GetString()!;
+                string url    = f.GetProperty("url").GetString()!;
 
-            // Only existence is checked, not size or content. Any file already at the path counts
-            // as installed and is never fetched again.
-            if (File.Exists(local)) { already++; continue; }
-            toDownload.Add((local, url, name));
+                // The user picks the cstrike folder itself, so a leading "cstrike/" (8 characters) is
+                // dropped. For example, "cstrike/maps/a.bsp" becomes "maps/a.bsp".
+                string rel = remote.StartsWith("cstrike/") ? remote[8..] : remote;
+                string local = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', Path.DirectorySeparatorChar)));
+                // An entry is kept only if its resolved path stays under the chosen folder. Entries
+                // that climb out with ".." or are rooted are reported and skipped, because
+                // Path.Combine returns a rooted second argument unchanged.
+                if (!local.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+                {
+                    Term("  [X] Ruta fuera de la carpeta de CS: " + remote, PinkNeon);
+                    continue;
+                }
+                string name  = Path.GetFileName(local);
+
+                // Only existence is checked, not size or content. Any file already at the path counts
+                // as installed and is never fetched again.
+                if (File.Exists(local)) { already++; continue; }
+                toDownload.Add((local, url, name));
+            }
+        }
+        catch (Exception ex)
+        {
+            // A manifest that can't be read this way stops the install before any download, with
+            // both buttons given back.
+            Term("[ERR] Manifest invalido: " + ex.Message, PinkNeon);
+            SetStatus("> ERROR: manifest invalido.", PinkNeon);
+            btnInstall.Enabled = true;
+            btnBrowse.Enabled  = true;
+            return;
         }
 
         // The total excludes entries skipped for lying outside the folder.

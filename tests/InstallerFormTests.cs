@@ -142,6 +142,23 @@ public class InstallerFormTests : IDisposable
     }
 
     [Fact]
+    public void InvalidManifestStopsBeforeAnyDownloadAndGivesBothButtonsBack()
+    {
+        host.Put("cstrike/a.txt", "a");
+        form.Set("csPath", game);
+        foreach (string manifest in new[] { "<html>mantenimiento</html>", "{\"files\":[{\"path\":\"cstrike/a.txt\"}]}" })
+        {
+            host.Put("manifest.json", manifest);
+            form.Install();
+            Assert.Contains("[ERR] Manifest invalido", form.Terminal());
+            Assert.Equal("> ERROR: manifest invalido.", form.Get<Label>("lblStatus").Text);
+            Assert.True(form.Get<Button>("btnInstall").Enabled);
+        }
+        Assert.Empty(Directory.GetFileSystemEntries(game));
+        Assert.Equal(new[] { "manifest.json", "manifest.json" }, host.Requests);
+    }
+
+    [Fact]
     public void StartShowsTheBannerAndPlaysTheThemeUntilClose()
     {
         Assert.NotNull(form.Get<PictureBox>("picBanner").Image);
