@@ -176,7 +176,7 @@ public class InstallerForm : Form
             Location  = new Point(x, y), Size = new Size(w, h),
             BackColor = Color.Black, ForeColor = neon,
             FlatStyle = FlatStyle.Flat,
-            Font      = new Font("Courier New", 9f, FontStyle.Bold),
+            Font      = FontTitle,
             Cursor    = Cursors.Hand
         };
         btn.FlatAppearance.BorderColor       = neon;
